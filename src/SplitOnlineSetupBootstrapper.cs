@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -14,10 +15,12 @@ using System.Windows.Forms;
 /// </summary>
 internal static class SplitOnlineSetupBootstrapper
 {
-    private const string BaseUrl = "https://downloads.vendor-site.example";
+    // The download server and the hash it must serve are settings, so that a build can be pointed
+    // at another server without a rebuild.
+    private static readonly string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
     private const string WebsiteUrl = "https://vendor-site.example/#products";
     private const string ProductName = "Sample Downloader";
-    private const string SetupSha256 = "74A110D587607947703A0592FD2A96CF796527B21DF796818AC75148AC99AFB2";
+    private static readonly string SetupSha256 = ConfigurationManager.AppSettings["SetupSha256"];
     private const int PartCount = 5;
 
     [STAThread]
