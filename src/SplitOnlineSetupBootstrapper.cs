@@ -15,8 +15,7 @@ using System.Windows.Forms;
 /// </summary>
 internal static class SplitOnlineSetupBootstrapper
 {
-    // The download server and the hash it must serve are settings, so that a build can be pointed
-    // at another server without a rebuild.
+    // Settings, so that a build can be pointed at another server without a rebuild.
     private static readonly string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
     private const string WebsiteUrl = "https://vendor-site.example/#products";
     private const string ProductName = "Sample Downloader";
